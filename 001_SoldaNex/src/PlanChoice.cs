@@ -1,0 +1,9 @@
+namespace SoldaNex
+{
+    public enum PlanChoice
+    {
+        None,
+        Enterprise,
+        Individual
+    }
+}
