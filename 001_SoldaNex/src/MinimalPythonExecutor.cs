@@ -596,7 +596,7 @@ namespace SoldaNex
                         pathComponents.Insert(0, nexusUserLib);
                     }
 
-                    string pythonPath = string.Join(";", pathComponents);
+                    string pythonPath = string.Join(Path.PathSeparator.ToString(), pathComponents);
                     Environment.SetEnvironmentVariable("PYTHONPATH", pythonPath);
 
                     // Set Python.NET specific paths
@@ -732,7 +732,7 @@ def nexus_inspect(elements, keywords=None):
                                     using (Py.GIL())
                                     {
                                         // Iterate through Python list
-                                        foreach (dynamic item in pyKeywords)
+                                        foreach (dynamic item in new PyIterable(pyKeywords))
                                         {
                                             filterKeywords.Add(item.ToString());
                                         }

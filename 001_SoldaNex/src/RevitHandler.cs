@@ -381,7 +381,9 @@ namespace SoldaNex
                     cachedActiveDocHash,
                     cachedActiveDocCreationGuid,
                     cachedActiveDocPath,
-                    cachedActiveDocTitle);
+                    cachedActiveDocTitle,
+                    "",
+                    "");
             }
         }
         
