@@ -112,7 +112,7 @@ namespace Autodesk.Revit.ApplicationServices
             if (e["category"] != null)
             {
                 string name = (string)e["category"];
-                long id = Enum.TryParse("OST_" + name.Replace(" ", ""), out BuiltInCategory bic) ? (long)bic : -3000000 - Math.Abs(name.GetHashCode() % 100000);
+                long id = Enum.TryParse("OST_" + name.Replace(" ", ""), true, out BuiltInCategory bic) ? (long)bic : -3000000 - Math.Abs(name.GetHashCode() % 100000);
                 element.Category = new Category(new ElementId(id), name);
             }
             if (e["level"] != null) element.LevelId = new ElementId((long)e["level"]);

@@ -1,0 +1,123 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using Backend;
+using Newtonsoft.Json.Linq;
+using SoldaNex.Services;
+using Xunit;
+
+// The add-in keeps its state in statics: one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SoldaNex.Tests
+{
+    [CollectionDefinition("Revit")]
+    public class RevitCollection : ICollectionFixture<RevitSession> { }
+
+    /// <summary>
+    /// One Revit stand-in for the run: the sample model open, a backend stand-in the add-in is pointed
+    /// at, and an STA "main thread" that runs raised external events as the host does.
+    /// </summary>
+    public sealed class RevitSession : IDisposable
+    {
+        public static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;
+        public readonly Application App = new Application("2025", "25.0.40.0", "tester");
+        public readonly UIApplication UiApp;
+        public readonly Document Doc;
+        public readonly BackendServer Backend = new BackendServer(FreePort());
+        private readonly HttpClient http = new HttpClient { Timeout = TimeSpan.FromMinutes(2) };
+        private readonly BlockingCollection<Action> work = new BlockingCollection<Action>();
+        private volatile bool stopped;
+
+        public RevitSession()
+        {
+            Backend.Start();
+            Environment.SetEnvironmentVariable("SOLDANEX_BACKEND_URL", Backend.BaseUrl);
+            UiApp = new UIApplication(App);
+            Doc = UiApp.OpenAndActivateDocument(Path.Combine(Dir, "sample-model.json")).Document;
+            var main = new Thread(() =>
+            {
+                while (!stopped)
+                {
+                    ExternalEvent.RunRaised(UiApp, 20);
+                    while (work.TryTake(out Action action)) action();
+                }
+            }) { IsBackground = true };
+            main.SetApartmentState(ApartmentState.STA);
+            main.Start();
+            Start();
+        }
+
+        public PythonExecutionServer Server => (PythonExecutionServer)typeof(SessionManager)
+            .GetField("server", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+
+        /// <summary>Bootstraps the session and waits for the local server to answer.</summary>
+        public void Start()
+        {
+            SessionManager.Bootstrap(UiApp);
+            for (int i = 0; i < 100 && !Answers(); i++) Thread.Sleep(100);
+        }
+
+        public bool Answers()
+        {
+            try { return http.GetAsync("http://localhost:8080/health").Result.IsSuccessStatusCode; }
+            catch (Exception) { return false; }
+        }
+
+        /// <summary>Runs the action on the Revit main thread and waits for it.</summary>
+        public T OnMain<T>(Func<T> action)
+        {
+            var done = new TaskCompletionSource<T>();
+            work.Add(() => { try { done.SetResult(action()); } catch (Exception ex) { done.SetException(ex); } });
+            return done.Task.GetAwaiter().GetResult();
+        }
+
+        public void OnMain(Action action) => OnMain(() => { action(); return 0; });
+
+        /// <summary>Queues a pause of the main thread: raised events wait until the returned gate is set.</summary>
+        public ManualResetEventSlim HoldMain()
+        {
+            var gate = new ManualResetEventSlim(false);
+            work.Add(() => gate.Wait());
+            return gate;
+        }
+
+        public HttpResponseMessage Send(HttpMethod method, string path, string body = null, bool withSecret = true)
+        {
+            var request = new HttpRequestMessage(method, "http://localhost:8080" + path);
+            if (withSecret) request.Headers.Add("X-SoldaNex-Session", Server.SessionSecret);
+            if (body != null) request.Content = new StringContent(body, Encoding.UTF8, "application/json");
+            return http.SendAsync(request).Result;
+        }
+
+        public JObject Call(HttpMethod method, string path, object body = null)
+        {
+            string json = body == null ? null : body as string ?? JObject.FromObject(body).ToString();
+            return JObject.Parse(Send(method, path, json).Content.ReadAsStringAsync().Result);
+        }
+
+        public JObject Execute(object request) => Call(HttpMethod.Post, "/execute-python", request);
+
+        public static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
+        public void Dispose()
+        {
+            OnMain(SessionManager.Cleanup);
+            stopped = true;
+            Backend.Dispose();
+        }
+    }
+}
