@@ -188,7 +188,7 @@ namespace SoldaNex
                         dynamic formatted = tb.format_exception(pex.Type, pex.Value, pex.Traceback);
                         using ((IDisposable)formatted)
                         {
-                            return ((string)formatted.As<string>());
+                            return string.Concat((string[])formatted.As<string[]>());
                         }
                     }
                 }

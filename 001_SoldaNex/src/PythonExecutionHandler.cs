@@ -169,7 +169,7 @@ namespace SoldaNex
                 {
                     lock (resultLock)
                     {
-                        if (completedGeneration == myGeneration && !string.IsNullOrEmpty(lastExecutionResult))
+                        if (completedGeneration == myGeneration)
                         {
                             string result = lastExecutionResult;
                             bool modifiedRevitModel = lastModifiedRevitModel;

@@ -29,7 +29,6 @@ namespace SoldaNex.Tests
         public static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;
         public readonly Application App = new Application("2025", "25.0.40.0", "tester");
         public readonly UIApplication UiApp;
-        public readonly Document Doc;
         public readonly BackendServer Backend = new BackendServer(FreePort());
         private readonly HttpClient http = new HttpClient { Timeout = TimeSpan.FromMinutes(2) };
         private readonly BlockingCollection<Action> work = new BlockingCollection<Action>();
@@ -40,7 +39,7 @@ namespace SoldaNex.Tests
             Backend.Start();
             Environment.SetEnvironmentVariable("SOLDANEX_BACKEND_URL", Backend.BaseUrl);
             UiApp = new UIApplication(App);
-            Doc = UiApp.OpenAndActivateDocument(Path.Combine(Dir, "sample-model.json")).Document;
+            OpenSample();
             var main = new Thread(() =>
             {
                 while (!stopped)
@@ -52,6 +51,42 @@ namespace SoldaNex.Tests
             main.SetApartmentState(ApartmentState.STA);
             main.Start();
             Start();
+        }
+
+        public static readonly string SampleModel = Path.Combine(Dir, "sample-model.json");
+
+        /// <summary>The sample model (a fresh copy when it was closed and opened again).</summary>
+        public Document Doc => App.Documents.First(d => d.Title == "Sample House");
+
+        public Document OpenSample() => UiApp.OpenAndActivateDocument(SampleModel).Document;
+
+        /// <summary>Writes a small model file whose active view is the one named "Plan".</summary>
+        public string WriteModel(string title, params object[] elements)
+        {
+            string file = Path.Combine(Path.GetTempPath(), title + "-" + Guid.NewGuid().ToString("N") + ".json");
+            File.WriteAllText(file, JObject.FromObject(new { title, path = "/projects/" + title + ".rvt", activeView = "Plan", elements }).ToString());
+            return file;
+        }
+
+        /// <summary>Stops the session on the main thread, as App.OnShutdown does, and starts it again.</summary>
+        public void Restart()
+        {
+            OnMain(SessionManager.Cleanup);
+            Start();
+        }
+
+        public static string Jwt(object claims)
+        {
+            string payload = Convert.ToBase64String(Encoding.UTF8.GetBytes(JObject.FromObject(claims).ToString()))
+                .TrimEnd('=').Replace('+', '-').Replace('/', '_');
+            return "eyJhbGciOiJub25lIn0." + payload + ".c2ln";
+        }
+
+        /// <summary>POST /pair with a token for the account sub, bound to this machine unless another fingerprint is given.</summary>
+        public JObject Pair(string sub, bool takeOver = false, string fingerprint = null, string nonce = null)
+        {
+            string token = Jwt(new { sub, machine_fingerprint = fingerprint ?? MachineIdentity.GetMachineId(), exp = 1900000000 });
+            return Call(HttpMethod.Post, "/pair", new { token, backendUrl = Backend.BaseUrl, nonce = nonce ?? Server.PairingNonce, takeOver });
         }
 
         public PythonExecutionServer Server => (PythonExecutionServer)typeof(SessionManager)
@@ -84,7 +119,9 @@ namespace SoldaNex.Tests
         public ManualResetEventSlim HoldMain()
         {
             var gate = new ManualResetEventSlim(false);
-            work.Add(() => gate.Wait());
+            var held = new ManualResetEventSlim(false);
+            work.Add(() => { held.Set(); gate.Wait(); });
+            held.Wait();
             return gate;
         }
 
