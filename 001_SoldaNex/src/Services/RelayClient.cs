@@ -79,10 +79,6 @@ namespace SoldaNex.Services
                         }
                     }
                 }
-                catch (OperationCanceledException) when (stop.IsCancellationRequested)
-                {
-                    break;
-                }
                 catch (Exception ex)
                 {
                     ExecutionDiagnostics.Write($"RELAY  {ex.GetType().Name}: {ex.Message}; retrying");
@@ -100,7 +96,8 @@ namespace SoldaNex.Services
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Token);
                 if (jsonBody != null)
                     request.Content = new StringContent(jsonBody, Encoding.UTF8, "application/json");
-                return await HttpClient.SendAsync(request, stop.Token);
+                // Not cancelled by Stop: a request already handed out is run and answered, not lost.
+                return await HttpClient.SendAsync(request);
             }
         }
 
