@@ -103,6 +103,8 @@ namespace SoldaNex.Tests
                 JObject captured = Capture("3D");
                 Assert.True((bool)captured["success"], (string)captured["error"]);
                 Assert.Equal("3D View", (string)captured["viewName"]);
+                // The answer goes out before the handler deletes the view: let the handler finish.
+                revit.OnMain(() => { });
                 Assert.Empty(new FilteredElementCollector(shed).OfClass(typeof(View3D)));
             }
             finally

@@ -11,12 +11,27 @@ using Backend;
 using Newtonsoft.Json.Linq;
 using SoldaNex.Services;
 using Xunit;
+using Xunit.Abstractions;
+using Xunit.Sdk;
 
-// The add-in keeps its state in statics: one test at a time.
+// The add-in keeps its state in statics: one test at a time, in the order of ByName.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCaseOrderer("SoldaNex.Tests.ByName", "SoldaNex.Tests")]
 
 namespace SoldaNex.Tests
 {
+    /// <summary>
+    /// Runs the tests by class, then method name. pythonnet starts once per process and
+    /// SessionManager.Cleanup stops it for good, so the classes that run scripts (PythonTests,
+    /// RelayTests) come before those that shut the session down (SessionTests, UpdateTests).
+    /// </summary>
+    public class ByName : ITestCaseOrderer
+    {
+        public IEnumerable<TTestCase> OrderTestCases<TTestCase>(IEnumerable<TTestCase> testCases) where TTestCase : ITestCase
+            => testCases.OrderBy(t => t.TestMethod.TestClass.Class.Name, StringComparer.Ordinal)
+                .ThenBy(t => t.TestMethod.Method.Name, StringComparer.Ordinal);
+    }
+
     [CollectionDefinition("Revit")]
     public class RevitCollection : ICollectionFixture<RevitSession> { }
 
