@@ -7,7 +7,7 @@
 set -euo pipefail
 root=$(cd "$(dirname "$0")" && pwd)
 cd "$root"
-dotnet build SoldaNex.sln -nologo -v q -clp:NoSummary
+dotnet build SoldaNex.sln -nologo -v q -clp:NoSummary\;ErrorsOnly
 
 # The add-in expects an embedded Python laid out as on Windows (Lib holding the standard library),
 # named by python_dir.txt beside SoldaNex.dll, as its installer leaves it.
