@@ -191,7 +191,6 @@ namespace Autodesk.Revit.DB
         public View3D() { ViewType = ViewType.ThreeD; }
         public bool IsPerspective { get; set; }
         public bool IsSectionBoxActive { get => sectionBoxActive; set { bool old = sectionBoxActive; Change(() => sectionBoxActive = old); sectionBoxActive = value; } }
-        public BoundingBoxXYZ GetSectionBox() => sectionBox;
         public void SetSectionBox(BoundingBoxXYZ box) { var old = sectionBox; Change(() => sectionBox = old); sectionBox = box; }
 
         /// <summary>Adds a new isometric 3D view of the given 3D view family type (inside a transaction).</summary>
@@ -221,7 +220,6 @@ namespace Autodesk.Revit.DB
         public FilteredElementCollector OfClass(Type type) { elements = elements.Where(type.IsInstanceOfType).ToList(); return this; }
         public FilteredElementCollector WhereElementIsNotElementType() { elements = elements.Where(e => !(e is ElementType)).ToList(); return this; }
         public int GetElementCount() => elements.Count();
-        public IList<Element> ToElements() => elements.ToList();
         public IEnumerator<Element> GetEnumerator() => elements.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

@@ -41,7 +41,7 @@ namespace Autodesk.Revit.UI
     /// Raise() queues the handler; the host's main thread runs queued handlers in RunRaised, one at a
     /// time, as Revit does when it is idle. A handler already queued is not queued twice.
     /// </summary>
-    public class ExternalEvent : IDisposable
+    public class ExternalEvent
     {
         private static readonly BlockingCollection<ExternalEvent> Raised = new BlockingCollection<ExternalEvent>();
         private readonly IExternalEventHandler handler;
@@ -68,8 +68,6 @@ namespace Autodesk.Revit.UI
                 waitMs = 0;
             }
         }
-
-        public void Dispose() { }
     }
 
     public class UIApplication
@@ -114,10 +112,9 @@ namespace Autodesk.Revit.UI
 
         internal void Activate(View view, Document doc)
         {
-            View previous = ActiveUIDocument?.ActiveView;
             shared.Active = doc;
             doc.ActiveView = view;
-            shared.ViewActivated?.Invoke(this, new ViewActivatedEventArgs(doc, previous, view));
+            shared.ViewActivated?.Invoke(this, new ViewActivatedEventArgs(view));
         }
     }
 
@@ -126,7 +123,6 @@ namespace Autodesk.Revit.UI
         private readonly UIApplication app;
         internal UIDocument(UIApplication app, Document document) { this.app = app; Document = document; }
         public Document Document { get; }
-        public UIApplication Application => app;
 
         /// <summary>Setting it activates the view, which raises ViewActivated, as in Revit.</summary>
         public View ActiveView
@@ -217,9 +213,7 @@ namespace Autodesk.Revit.UI.Events
 {
     public class ViewActivatedEventArgs : EventArgs
     {
-        public ViewActivatedEventArgs(Document document, View previous, View current) { Document = document; PreviousActiveView = previous; CurrentActiveView = current; }
-        public Document Document { get; }
-        public View PreviousActiveView { get; }
+        public ViewActivatedEventArgs(View current) { CurrentActiveView = current; }
         public View CurrentActiveView { get; }
     }
 
