@@ -13,7 +13,7 @@ dotnet build SoldaNex.sln -nologo -v q -clp:NoSummary\;ErrorsOnly
 # named by python_dir.txt beside SoldaNex.dll, as its installer leaves it.
 mkdir -p .run/python
 ln -sfn /usr/lib/python3.11 .run/python/Lib
-PYTHONNET_PYDLL=$(ldconfig -p | awk '/libpython3\.11\.so\.1\.0/ {print $NF; exit}')
+PYTHONNET_PYDLL=$(ldconfig -p | awk '!lib && /libpython3\.11\.so\.1\.0/ {lib = $NF} END {print lib}')
 [ -n "$PYTHONNET_PYDLL" ] || { echo "libpython3.11.so.1.0 not found: apt-get install libpython3.11" >&2; exit 1; }
 export PYTHONNET_PYDLL
 
