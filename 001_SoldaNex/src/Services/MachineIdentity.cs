@@ -1,6 +1,4 @@
 using System;
-using System.Linq;
-using System.Security.Cryptography;
 using System.Text;
 
 namespace SoldaNex.Services
@@ -11,13 +9,6 @@ namespace SoldaNex.Services
     /// </summary>
     public static class MachineIdentity
     {
-        public static string GetMachineId()
-        {
-            using (var sha = SHA256.Create())
-            {
-                byte[] hash = sha.ComputeHash(Encoding.UTF8.GetBytes(Environment.MachineName));
-                return string.Concat(hash.Select(b => b.ToString("x2")));
-            }
-        }
+        public static string GetMachineId() => UpdateService.ComputeSha256Hex(Encoding.UTF8.GetBytes(Environment.MachineName));
     }
 }

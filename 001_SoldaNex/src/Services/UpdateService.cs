@@ -311,7 +311,7 @@ $@"<?xml version=""1.0"" encoding=""utf-8""?>
             return parts.Length >= 2 ? version : version + ".0";
         }
 
-        private static string ComputeSha256Hex(byte[] data)
+        internal static string ComputeSha256Hex(byte[] data)
         {
             using (var sha = SHA256.Create())
             {
