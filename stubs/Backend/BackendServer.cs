@@ -151,7 +151,7 @@ namespace Backend
             {
                 context.Response.StatusCode = status;
                 context.Response.ContentType = contentType;
-                if (status != 204) await context.Response.OutputStream.WriteAsync(body, 0, body.Length);
+                if (body.Length > 0) await context.Response.OutputStream.WriteAsync(body, 0, body.Length);
                 context.Response.Close();
             }
             catch (Exception) { }
