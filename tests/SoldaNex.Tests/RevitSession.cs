@@ -111,7 +111,8 @@ namespace SoldaNex.Tests
         public void Start()
         {
             SessionManager.Bootstrap(UiApp);
-            for (int i = 0; i < 100 && !Answers(); i++) Thread.Sleep(100);
+            // Not before the listener is up: Mono's listener can fail on a connection that comes while it starts.
+            for (int i = 0; i < 100 && !(Server.IsRunning && Answers()); i++) Thread.Sleep(100);
         }
 
         public bool Answers()
