@@ -53,10 +53,12 @@ namespace SoldaNex.Updater
                         Log($"Applying DLL update v{pending.Version}");
                         Log($"  DLL target  : {pending.TargetPath}");
                         Log($"  Manifest dir: {pending.ManifestTargetDir}");
-                        ApplyUpdate(opts.StagingPath, pending);
-                        Log($"DLL update v{pending.Version} applied successfully.");
-                        UpdateUninstallRegistryVersion(pending.Version);
-                        anythingApplied = true;
+                        if (ApplyUpdate(opts.StagingPath, pending))
+                        {
+                            Log($"DLL update v{pending.Version} applied successfully.");
+                            UpdateUninstallRegistryVersion(pending.Version);
+                            anythingApplied = true;
+                        }
                     }
                 }
                 else
@@ -77,9 +79,11 @@ namespace SoldaNex.Updater
                     {
                         Log($"Applying Python packages update v{packages.Version}");
                         Log($"  Packages target: {packages.TargetPath}");
-                        ApplyPythonPackagesUpdate(opts.StagingPath, packages);
-                        Log($"Python packages update v{packages.Version} applied successfully.");
-                        anythingApplied = true;
+                        if (ApplyPythonPackagesUpdate(opts.StagingPath, packages))
+                        {
+                            Log($"Python packages update v{packages.Version} applied successfully.");
+                            anythingApplied = true;
+                        }
                     }
                 }
                 else
@@ -122,13 +126,13 @@ namespace SoldaNex.Updater
             }
         }
 
-        private static void ApplyUpdate(string stagingPath, PendingUpdateInfo pending)
+        private static bool ApplyUpdate(string stagingPath, PendingUpdateInfo pending)
         {
             string filesDir = Path.Combine(stagingPath, "files");
             if (!Directory.Exists(filesDir))
             {
                 Log("Staged files directory not found: " + filesDir);
-                return;
+                return false;
             }
 
             // Ensure both directories exist.
@@ -173,15 +177,16 @@ namespace SoldaNex.Updater
 
                 File.Copy(filePath, destPath, overwrite: true);
             }
+            return true;
         }
 
-        private static void ApplyPythonPackagesUpdate(string stagingPath, PendingPackagesInfo pending)
+        private static bool ApplyPythonPackagesUpdate(string stagingPath, PendingPackagesInfo pending)
         {
             string packagesDir = Path.Combine(stagingPath, "python-packages");
             if (!Directory.Exists(packagesDir))
             {
                 Log("Staged python-packages directory not found: " + packagesDir);
-                return;
+                return false;
             }
 
             Directory.CreateDirectory(pending.TargetPath);
@@ -209,6 +214,7 @@ namespace SoldaNex.Updater
                 File.WriteAllText(pending.VersionFilePath, pending.Version);
                 Log($"  Version file written: {pending.VersionFilePath} = {pending.Version}");
             }
+            return true;
         }
 
         private static void UpdateUninstallRegistryVersion(string version)

@@ -116,6 +116,13 @@ namespace SoldaNex.Tests
             Assert.Contains("DLL update v9.9.9 applied successfully.", Log());
             Assert.False(Directory.Exists(staging));
 
+            // pending.json without its files: nothing is claimed, and the staging stays.
+            string broken = Folder("pending.json");
+            File.WriteAllText(Path.Combine(broken, "pending.json"), new JObject { ["version"] = "8.8.8", ["targetPath"] = target, ["manifestTargetDir"] = manifests }.ToString());
+            Assert.Equal(0, RunUpdater($"--revit-pid {exited.Id} --staging-path \"{broken}\"").ExitCode);
+            Assert.DoesNotContain("v8.8.8 applied successfully", Log());
+            Assert.True(File.Exists(Path.Combine(broken, "pending.json")));
+
             Assert.Equal(1, RunUpdater("").ExitCode);
         }
     }
