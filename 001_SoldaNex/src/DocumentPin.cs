@@ -120,8 +120,9 @@ namespace SoldaNex
                 if (path.Length > 0)
                 {
                     string p = candidate.PathName ?? "";
-                    // An unsaved document has an empty PathName, so it can match only by title.
-                    if (p.Length > 0 && string.Equals(p, path, StringComparison.OrdinalIgnoreCase)) return true;
+                    // An unsaved document has an empty PathName, so it can match only by title; a
+                    // saved one matches by its path alone.
+                    if (p.Length > 0) return string.Equals(p, path, StringComparison.OrdinalIgnoreCase);
                 }
                 if (title.Length > 0)
                     return string.Equals(NormalizeTitle(candidate.Title), NormalizeTitle(title), StringComparison.OrdinalIgnoreCase);

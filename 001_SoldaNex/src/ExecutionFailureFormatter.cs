@@ -155,7 +155,7 @@ namespace SoldaNex
                 shown++;
                 // Caps at ten shown items; the "more" count uses the full list, so skipped blank
                 // entries are counted there too.
-                if (shown >= 10)
+                if (shown >= 10 && warnings.Count > shown)
                 {
                     sb.AppendLine("  - ... (" + (warnings.Count - shown) + " more)");
                     break;

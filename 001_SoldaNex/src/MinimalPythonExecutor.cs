@@ -198,6 +198,8 @@ namespace SoldaNex
                     if (TryResolveDeleteElementsWarning(failuresAccessor, failure))
                     {
                         hasResolution = true;
+                        // Listed with the warnings, whose report counts the elements deleted.
+                        CollectWarning(failure);
                     }
                     else
                     {
@@ -1214,6 +1216,7 @@ sys.stderr = io.StringIO()
             if (string.IsNullOrEmpty(pythonCode))
                 return pythonCode;
 
+            string sent = pythonCode;
             pythonCode = NormalizeEscapedNewlines(pythonCode);
 
             if (!PythonEngine.IsInitialized)
@@ -1222,6 +1225,9 @@ sys.stderr = io.StringIO()
             using (Py.GIL())
             using (PyModule scope = Py.CreateScope())
             {
+                // A valid one-line script whose string literal holds \n is kept as sent.
+                if (pythonCode != sent && !PythonSourceCompiles(scope, pythonCode) && PythonSourceCompiles(scope, sent))
+                    pythonCode = sent;
                 var prepareOut = new StringBuilder();
                 string result = MaybeAutoUnescapeOverEscapedPython(pythonCode, scope, prepareOut);
                 if (prepareOut.Length > 0)
@@ -1270,6 +1276,10 @@ sys.stderr = io.StringIO()
             if (UsesPythonModule(pythonCode, "subprocess"))
                 return "subprocess";
 
+            string osCall = DetectOsCommandOrDelete(pythonCode);
+            if (osCall != null)
+                return osCall;
+
             string[] patterns =
             {
                 "os.system",
@@ -1297,10 +1307,38 @@ sys.stderr = io.StringIO()
 
             foreach (string pattern in patterns)
             {
-                if (pythonCode.Contains(pattern))
+                // A call pattern must begin a name: literal_eval( or re.compile( is no call to eval or compile.
+                if (pattern.EndsWith("(") ? Regex.IsMatch(pythonCode, @"(?<!\w|\bre\.)" + Regex.Escape(pattern)) : pythonCode.Contains(pattern))
                     return pattern;
             }
 
+            return null;
+        }
+
+        /// <summary>
+        /// Finds the os functions that run commands or delete files, reached through the module or
+        /// an alias of it (import os as o; o.system) or imported by name (from os import system).
+        /// </summary>
+        private static string DetectOsCommandOrDelete(string pythonCode)
+        {
+            const string functions = @"(system|popen|exec\w*|spawn\w*|startfile|remove|unlink|rmdir|removedirs)\b";
+            foreach (Match imported in Regex.Matches(pythonCode, @"(?m)^\s*from\s+(os|nt|posix)\s+import\s+(\([^)]*\)|[^\n]*)"))
+            {
+                Match name = Regex.Match(imported.Groups[2].Value, @"\*|\b" + functions);
+                if (name.Success)
+                    return imported.Groups[1].Value + "." + name.Value;
+            }
+            // os itself, and each name an import binds to os or to nt / posix beneath it.
+            var modules = new List<string> { "os" };
+            foreach (Match line in Regex.Matches(pythonCode, @"(?m)^\s*import\s[^\n]*"))
+                foreach (Match module in Regex.Matches(line.Value, @"\b(os|nt|posix)\b(?!\.)(?:\s+as\s+(\w+))?"))
+                    modules.Add(module.Groups[2].Success ? module.Groups[2].Value : module.Groups[1].Value);
+            foreach (string module in modules)
+            {
+                Match call = Regex.Match(pythonCode, $@"(?<![\w.]){Regex.Escape(module)}\.{functions}");
+                if (call.Success)
+                    return call.Value;
+            }
             return null;
         }
 

@@ -182,7 +182,8 @@ namespace SoldaNex
                                 || result.StartsWith("Transaction rolled back", StringComparison.OrdinalIgnoreCase)
                                 || result.StartsWith("Execution timed out", StringComparison.OrdinalIgnoreCase)
                                 || result.StartsWith("Execution stopped by user", StringComparison.OrdinalIgnoreCase)
-                                || result.StartsWith("Script aborted", StringComparison.OrdinalIgnoreCase);
+                                || result.StartsWith("Script aborted", StringComparison.OrdinalIgnoreCase)
+                                || result.StartsWith("Syntax error", StringComparison.OrdinalIgnoreCase);
 
                             return isError
                                 ? JsonConvert.SerializeObject(new
@@ -296,7 +297,9 @@ namespace SoldaNex
             {
                 lastExecutionResult = result;
                 lastModifiedRevitModel = modifiedRevitModel;
-                completedGeneration = activeGeneration;
+                // The run that began (TryBeginExecution) finished: a script that outlived its
+                // request's deadline never answers a newer request.
+                completedGeneration = startedGeneration;
             }
         }
     }

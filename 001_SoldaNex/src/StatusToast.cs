@@ -160,8 +160,9 @@ namespace SoldaNex
             lock (gate)
             {
                 // A non-null dispatcher means the thread is already running. It is published only
-                // after BuildWindow, so readers never see a dispatcher whose window is missing.
-                if (dispatcher != null) return;
+                // after BuildWindow, so readers never see a dispatcher whose window is missing. A
+                // live thread without one is still building it: no second thread is started.
+                if (dispatcher != null || (uiThread != null && uiThread.IsAlive)) return;
                 using (var ready = new System.Threading.ManualResetEventSlim(false))
                 {
                     uiThread = new System.Threading.Thread(() =>

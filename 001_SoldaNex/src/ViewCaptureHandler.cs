@@ -31,6 +31,10 @@ namespace SoldaNex
         private static string pendingViewName = null;
         private static string lastCaptureResult = null;
         private static readonly object resultLock = new object();
+        // One capture at a time, and each result carries the generation of the request the handler
+        // read, so a request never returns another's image, nor a late one of a timed-out request.
+        private static readonly System.Threading.SemaphoreSlim captureGate = new System.Threading.SemaphoreSlim(1, 1);
+        private static long lastGeneration, pendingGeneration, capturingGeneration, resultGeneration;
         private readonly ExternalEvent externalEvent;
 
         private static readonly JsonSerializerSettings JsonSettings = new JsonSerializerSettings
@@ -48,6 +52,7 @@ namespace SoldaNex
         // Empty / null body -> capture the active view.
         public async Task<string> HandleCaptureView(string requestBody)
         {
+            await captureGate.WaitAsync();
             try
             {
                 ViewCaptureRequest req = null;
@@ -56,23 +61,25 @@ namespace SoldaNex
 
                 // Cleared before raising so the poll below cannot return a result left over from
                 // an earlier request.
-                lock (resultLock) { lastCaptureResult = null; }
+                long myGeneration;
+                lock (resultLock) { lastCaptureResult = null; myGeneration = ++lastGeneration; }
                 // An absent body or an absent field keeps the default of true.
                 pendingZoomToExtents = req?.ZoomToExtents ?? true;
                 pendingViewName = string.IsNullOrWhiteSpace(req?.ViewName) ? null : req.ViewName.Trim();
+                pendingGeneration = myGeneration;
                 // Execute runs later on Revit's API thread. This method only polls for the result
                 // it stores.
                 externalEvent.Raise();
 
                 // Polls every 100 ms for up to 30 seconds, about 300 checks, then reports a
-                // timeout. A result that arrives later stays stored until the next request clears
-                // it.
+                // timeout. A result that arrives later carries this request's generation, which no
+                // later request accepts.
                 var deadline = DateTime.UtcNow.AddSeconds(30);
                 while (DateTime.UtcNow < deadline)
                 {
                     lock (resultLock)
                     {
-                        if (lastCaptureResult != null) return lastCaptureResult;
+                        if (lastCaptureResult != null && resultGeneration == myGeneration) return lastCaptureResult;
                     }
                     await Task.Delay(100);
                 }
@@ -87,11 +94,15 @@ namespace SoldaNex
                     new { success = false, error = ex.Message },
                     JsonSettings);
             }
+            finally
+            {
+                captureGate.Release();
+            }
         }
 
         public static void SetCaptureResult(string result)
         {
-            lock (resultLock) { lastCaptureResult = result; }
+            lock (resultLock) { lastCaptureResult = result; resultGeneration = capturingGeneration; }
         }
 
         /// <summary>
@@ -104,6 +115,8 @@ namespace SoldaNex
             var n = pendingViewName;
             pendingZoomToExtents = true;
             pendingViewName = null;
+            capturingGeneration = pendingGeneration;
+            pendingGeneration = 0;
             return (z, n);
         }
     }

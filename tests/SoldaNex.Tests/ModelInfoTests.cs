@@ -79,6 +79,15 @@ namespace SoldaNex.Tests
             Assert.Equal("{3D}", (string)Capture("3D")["viewName"]);
             Assert.Equal("{3D}", (string)Capture("Isometric")["viewName"]);
             Assert.Equal(before, TempCaptures());
+
+            // Two requests at once, while Revit is busy: each gets its own view.
+            ManualResetEventSlim busy = revit.HoldMain();
+            Task<JObject> level2 = Task.Run(() => Capture("Level 2"));
+            Task<JObject> sheet = Task.Run(() => Capture("A101"));
+            Thread.Sleep(1000);
+            busy.Set();
+            Assert.Equal("Level 2", (string)level2.Result["viewName"]);
+            Assert.Equal("FLOOR PLAN", (string)sheet.Result["viewName"]);
         }
 
         [Fact]

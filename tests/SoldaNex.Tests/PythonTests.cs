@@ -67,9 +67,14 @@ namespace SoldaNex.Tests
 
             JObject unsafeScript = revit.Execute(new { pythonCode = "import subprocess\nsubprocess.call(['ls'])" });
             Assert.Equal("Error: Potentially unsafe operation detected: subprocess", (string)unsafeScript["message"]);
+            // os commands and deletions, imported by name, through an alias, or called on os itself.
+            Assert.Equal("Error: Potentially unsafe operation detected: os.system", (string)revit.Execute(new { pythonCode = "from os import system\nsystem('true')" })["message"]);
+            Assert.Equal("Error: Potentially unsafe operation detected: o.system", (string)revit.Execute(new { pythonCode = "import os as o\no.system('true')" })["message"]);
+            Assert.Equal("Error: Potentially unsafe operation detected: os.remove", (string)revit.Execute(new { pythonCode = "import os\nos.remove('notes.txt')" })["message"]);
 
             JObject syntax = revit.Execute(new { pythonCode = RenameLevel2 + "print('x'" });
             Assert.StartsWith("Syntax error (script not executed): line 3", (string)syntax["message"]);
+            Assert.False((bool)syntax["success"]);
             Assert.Equal("Level 2", Level2Name);
 
             JObject empty = revit.Execute(new { pythonCode = "" });

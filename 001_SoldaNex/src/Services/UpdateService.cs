@@ -327,8 +327,10 @@ $@"<?xml version=""1.0"" encoding=""utf-8""?>
         {
             try
             {
-                if (Directory.Exists(StagingRoot))
-                    Directory.Delete(StagingRoot, recursive: true);
+                // The add-in's part only: Python packages staged beside it stay pending.
+                if (Directory.Exists(FilesDir)) Directory.Delete(FilesDir, recursive: true);
+                if (File.Exists(PendingJsonPath)) File.Delete(PendingJsonPath);
+                File.Delete(Path.Combine(StagingRoot, "bundle.zip"));
             }
             catch (Exception ex)
             {
