@@ -100,7 +100,7 @@ namespace SoldaNex
                 
                 // Every exit below clears pendingPythonCode, so a rejected or finished request is
                 // never replayed on the next Execute; only an exception thrown before line 191
-                // leaves it set.
+                // leaves it set, and a newer request sent while a script ran keeps its own code.
                 if (!string.IsNullOrEmpty(pendingPythonCode))
                 {
                     // Check for cache-only update command
@@ -189,14 +189,16 @@ namespace SoldaNex
                     execUiDoc = activeViewSwitched ? uidoc : null;
 
                     // Execute Python code
-                    var outcome = ExecutePython(pendingPythonCode, pendingTransactionName,
+                    string runningCode = pendingPythonCode;
+                    var outcome = ExecutePython(runningCode, pendingTransactionName,
                                                 pendingScriptVersion, pendingScriptId,
                                                 pendingVerificationCode);
                     // The result is recorded before the pending code is cleared, so a reader that
                     // polls for an empty queue already sees this outcome.
                     PythonExecutionServer.SetLastResult(outcome.Output, outcome.ModifiedRevitModel);
 
-                    pendingPythonCode = ""; // Clear after processing
+                    if (ReferenceEquals(pendingPythonCode, runningCode))
+                        pendingPythonCode = ""; // Clear after processing
                 }
             }
             catch (System.Exception ex)
