@@ -22,6 +22,7 @@ namespace SoldaNex.Services
 
         private static readonly string PendingJsonPath = Path.Combine(StagingRoot, "pending.json");
         private static readonly string FilesDir = Path.Combine(StagingRoot, "files");
+        private static readonly string BundleZipPath = Path.Combine(StagingRoot, "bundle.zip");
 
         private static readonly string PackagesPendingJsonPath = Path.Combine(StagingRoot, "packages-pending.json");
         private static readonly string PackagesDir = Path.Combine(StagingRoot, "python-packages");
@@ -221,7 +222,7 @@ namespace SoldaNex.Services
                     Debug.WriteLine($"[SoldaNex Update] SHA-256 verified.");
                 }
 
-                string zipPath = Path.Combine(StagingRoot, "bundle.zip");
+                string zipPath = BundleZipPath;
                 File.WriteAllBytes(zipPath, zipBytes);
 
                 Directory.CreateDirectory(FilesDir);
@@ -330,7 +331,7 @@ $@"<?xml version=""1.0"" encoding=""utf-8""?>
                 // The add-in's part only: Python packages staged beside it stay pending.
                 if (Directory.Exists(FilesDir)) Directory.Delete(FilesDir, recursive: true);
                 if (File.Exists(PendingJsonPath)) File.Delete(PendingJsonPath);
-                File.Delete(Path.Combine(StagingRoot, "bundle.zip"));
+                File.Delete(BundleZipPath);
             }
             catch (Exception ex)
             {
