@@ -20,7 +20,7 @@ namespace SoldaNex
         private static bool sessionPythonInitialized = false;
         private static readonly object initLock = new object();
 
-        // 5.38: cooperative cancellation. While user code runs, the executing Python scope is
+        // Cooperative cancellation. While user code runs, the executing Python scope is
         // recorded here so the separate user-cancel command can flip _nexus_cancel[0] = True
         // (non-blocking from its side). The tracing watchdog then stops execution cooperatively
         // on the Revit API thread; the existing rollback path keeps the model clean.
@@ -421,7 +421,7 @@ namespace SoldaNex
         }
 
         /// <summary>
-        /// 5.38: called from the SEPARATE stop command (a second Revit call on a new
+        /// Called from the SEPARATE stop command (a second Revit call on a new
         /// Execute), NOT from the executing thread — a non-blocking flag flip, so it works while
         /// the previous command is still running. Sets the Python cancel flag inside the tracked
         /// execution scope; the tracing watchdog observes it and aborts cooperatively.
@@ -760,7 +760,7 @@ def nexus_inspect(elements, keywords=None):
                 // Expose the handler to Python
                 scope.Set("_nexus_inspect_handler", inspectHandler);
 
-                // Define nexus_abort sentinel + helper (5.25). Calling it raises a tagged
+                // Define nexus_abort sentinel + helper. Calling it raises a tagged
                 // exception that the executor catches so it can roll back the transaction
                 // and downgrade the failure into a clean "aborted" message instead of a
                 // generic "Python.Runtime.PythonException" blob. Scripts should reach for
@@ -779,7 +779,7 @@ def nexus_abort(reason=''):
 ";
                 scope.Exec(nexusAbortDefinition);
 
-                // Define nexus_export_view + its C# handler (5.25). Runs on the main API
+                // Define nexus_export_view + its C# handler. Runs on the main API
                 // thread, so it renders directly. Returns one base64-encoded PNG per call
                 // ('' on failure); scripts loop if they want multiple views.
                 string exportHelperDefinition = @"
@@ -1353,7 +1353,7 @@ sys.stderr = io.StringIO()
             if (Regex.IsMatch(pythonCode, $@"(?im)^\s*from\s+{escapedModule}\b"))
                 return true;
             // Dotted-name reference ONLY (e.g. subprocess.call / socket.connect).
-            // Plain mentions of the word (e.g. in a docstring) are not treated as unsafe. (5.24)
+            // Plain mentions of the word (e.g. in a docstring) are not treated as unsafe.
             return Regex.IsMatch(pythonCode, $@"\b{escapedModule}\.");
         }
 
@@ -1366,8 +1366,7 @@ sys.stderr = io.StringIO()
             return Regex.IsMatch(pythonCode, @"\bhttp\.client\.");
         }
 
-        /// <summary>Compile-check only (does not execute).</summary>
-        /// <summary>Python compile() error text for structural issues; null when source compiles or check fails.</summary>
+        /// <summary>Compile-check only (does not execute): Python compile() error text for structural issues; null when source compiles or check fails.</summary>
         private static string TryGetPythonSyntaxError(string pythonCode)
         {
             if (string.IsNullOrEmpty(pythonCode) || !PythonEngine.IsInitialized)
@@ -1506,7 +1505,7 @@ sys.stderr = io.StringIO()
             }
         }
 
-        // 5.38: single tracing watchdog implementing both the deadline (deadline_epoch) and
+        // Single tracing watchdog implementing both the deadline (deadline_epoch) and
         // cooperative user cancellation (_nexus_cancel). The cancel flag is checked on every
         // trace event; the clock is sampled every 500 events, with a throttled (~1/sec)
         // diagnostic breadcrumb written to the log so a runaway loop is visible.
@@ -1714,7 +1713,7 @@ sys.stderr = io.StringIO()
 
                     string executableCode = MaybeAutoUnescapeOverEscapedPython(pythonCode, scope, output);
 
-                    // 5.38: cooperative cancel + timeout watchdog (see InstallExecutionWatchdog).
+                    // Cooperative cancel + timeout watchdog (see InstallExecutionWatchdog).
                     InstallExecutionWatchdog(scope, deadlineUtc);
 
                     try
@@ -2034,7 +2033,7 @@ sys.stderr = io.StringIO()
 
                         string failureMessage = ex.Message ?? string.Empty;
 
-                        // nexus_abort sentinel (5.25): convert the tagged exception into a clean
+                        // nexus_abort sentinel: convert the tagged exception into a clean
                         // abort message; the transaction was already rolled back above.
                         int abortIndex = failureMessage.IndexOf("NEXUS_ABORT_MARKER:", StringComparison.Ordinal);
                         if (abortIndex >= 0)
@@ -2048,7 +2047,7 @@ sys.stderr = io.StringIO()
                             return new ExecutionOutcome(output.ToString().TrimEnd(), false, EmptyChangedElementIds);
                         }
 
-                        // User-initiated cancel (5.38): same clean rollback, distinct message.
+                        // User-initiated cancel: same clean rollback, distinct message.
                         if (failureMessage.IndexOf(CancelMarker, StringComparison.Ordinal) >= 0)
                         {
                             output.Clear();
@@ -2088,7 +2087,7 @@ sys.stderr = io.StringIO()
                     }
                     else if (cancelMarkerIndex >= 0)
                     {
-                        // User cancel (5.38) — same rollback, user-requested reason.
+                        // User cancel — same rollback, user-requested reason.
                         output.AppendLine("Execution stopped by user (model unchanged).");
                     }
                     else if (timeoutMarkerIndex >= 0)

@@ -24,12 +24,11 @@ namespace SoldaNex
         public string ScriptId { get; set; } = "";
 
         /// <summary>
-        /// LV2 epilogue source appended inside the transaction after the generated code,
+        /// Verification epilogue source run after the generated code has committed,
         /// referencing __element_ids__ / __added_ids__. Empty = no epilogue.
         /// </summary>
         public string VerificationCode { get; set; } = "";
 
-        // === STATE-REFERENCE DECOUPLING FIELDS ===
         /// <summary>
         /// Document path captured at task start - ensures execution targets correct document
         /// regardless of Revit window focus changes during execution

@@ -23,7 +23,7 @@ namespace SoldaNex
         // FieldGuard target script identity for the pending execution.
         private static string pendingScriptId = "";
 
-        // LV2 epilogue source to run after the generated code in the same transaction.
+        // Verification epilogue source to run after the generated code has committed.
         private static string pendingVerificationCode = "";
 
         // Document pin for the pending execution; empty pin skips the mismatch guard.
@@ -99,7 +99,7 @@ namespace SoldaNex
                 UpdateActiveViewCache();
                 
                 // Every exit below clears pendingPythonCode, so a rejected or finished request is
-                // never replayed on the next Execute; only an exception thrown before line 191
+                // never replayed on the next Execute; only an exception thrown before the script runs
                 // leaves it set, and a newer request sent while a script ran keeps its own code.
                 if (!string.IsNullOrEmpty(pendingPythonCode))
                 {
