@@ -58,8 +58,8 @@ namespace SoldaNex
         {
             // Unwraps a single ScriptExecutionException layer so the report starts at the real
             // cause.
-            if (ex is ScriptExecutionException sex && sex.InnerException != null)
-                return sex.InnerException;
+            if (ex is ScriptExecutionException scriptEx && scriptEx.InnerException != null)
+                return scriptEx.InnerException;
             return ex;
         }
 

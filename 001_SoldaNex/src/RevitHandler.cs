@@ -769,12 +769,12 @@ namespace SoldaNex
         {
             try
             {
-                var app = staticUIApp?.ActiveUIDocument?.Document;
+                var doc = staticUIApp?.ActiveUIDocument?.Document;
                 
                 return new QuickRevitContext
                 {
                     Version = staticUIApp?.Application?.VersionNumber ?? "Unknown",
-                    DocumentTitle = app?.Title ?? "No Active Document"
+                    DocumentTitle = doc?.Title ?? "No Active Document"
                 };
             }
             catch (System.Exception ex)

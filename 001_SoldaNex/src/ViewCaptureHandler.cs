@@ -111,13 +111,13 @@ namespace SoldaNex
         /// </summary>
         public static (bool zoomToExtents, string viewName) GetAndClearPendingRequest()
         {
-            var z = pendingZoomToExtents;
-            var n = pendingViewName;
+            var zoomToExtents = pendingZoomToExtents;
+            var viewName = pendingViewName;
             pendingZoomToExtents = true;
             pendingViewName = null;
             capturingGeneration = pendingGeneration;
             pendingGeneration = 0;
-            return (z, n);
+            return (zoomToExtents, viewName);
         }
     }
 

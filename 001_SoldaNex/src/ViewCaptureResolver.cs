@@ -484,7 +484,7 @@ namespace SoldaNex
         private static bool PrefersThreeDView(Document doc, IReadOnlyCollection<ElementId> changedIds)
         {
             var levelIds = new HashSet<ElementId>(new ElementIdComparer());
-            bool mixedCategory = false;
+            bool hasThreeDModelCategory = false;
 
             foreach (var elementId in changedIds)
             {
@@ -507,7 +507,7 @@ namespace SoldaNex
                 var catId = element.Category?.Id;
                 // The category check stops after the first match, but the loop continues so the
                 // level count still covers every element.
-                if (catId != null && !mixedCategory)
+                if (catId != null && !hasThreeDModelCategory)
                 {
                     foreach (var bic in ThreeDModelCategories)
                     {
@@ -515,7 +515,7 @@ namespace SoldaNex
                         {
                             if (catId == new ElementId(bic))
                             {
-                                mixedCategory = true;
+                                hasThreeDModelCategory = true;
                                 break;
                             }
                         }
@@ -530,7 +530,7 @@ namespace SoldaNex
                     levelIds.Add(levelId);
             }
 
-            return mixedCategory || levelIds.Count >= 2;
+            return hasThreeDModelCategory || levelIds.Count >= 2;
         }
 
         /// <summary>
@@ -661,11 +661,11 @@ namespace SoldaNex
             if (box?.Min == null || box.Max == null)
                 return;
 
-            double minHalfMetric = 2.5;
+            double minHalfExtent = 2.5;
             try
             {
                 if (doc.DisplayUnitSystem == DisplayUnit.IMPERIAL)
-                    minHalfMetric = 3.28;
+                    minHalfExtent = 3.28;
             }
             catch
             {
@@ -674,9 +674,9 @@ namespace SoldaNex
             var center = (box.Min + box.Max) * 0.5;
             var half = (box.Max - box.Min) * 0.5;
             half = new XYZ(
-                Math.Max(half.X, minHalfMetric),
-                Math.Max(half.Y, minHalfMetric),
-                Math.Max(half.Z, minHalfMetric));
+                Math.Max(half.X, minHalfExtent),
+                Math.Max(half.Y, minHalfExtent),
+                Math.Max(half.Z, minHalfExtent));
 
             box.Min = center - half;
             box.Max = center + half;
