@@ -514,12 +514,9 @@ namespace SoldaNex
             }
             catch (Exception ex)
             {
-                string errorMsg;
                 string scopeCapturedOutput = (ex as ScriptExecutionException)?.CapturedOutput;
 
-                errorMsg = ExecutionFailureFormatter.FormatOuterExecutionError(ex, scopeCapturedOutput);
-
-                return new ExecutionOutcome(errorMsg, false);
+                return new ExecutionOutcome(ExecutionFailureFormatter.FormatOuterExecutionError(ex, scopeCapturedOutput), false);
             }
         }
 
@@ -1494,7 +1491,7 @@ sys.stderr = io.StringIO()
                     "except Exception:\n" +
                     "    pass\n");
 
-                using (PyObject okObj = (PyObject)scope.Get("_nexus_check_ok"))
+                using (PyObject okObj = scope.Get("_nexus_check_ok"))
                 {
                     return okObj.As<bool>();
                 }
@@ -2055,14 +2052,10 @@ sys.stderr = io.StringIO()
                             return new ExecutionOutcome(output.ToString().TrimEnd(), false, EmptyChangedElementIds);
                         }
 
-                        string capturedScopeOutput = null;
-
                         if (ex is ScriptExecutionException scriptEx)
                         {
-                            capturedScopeOutput = scriptEx.CapturedOutput;
+                            scopeOutput = scriptEx.CapturedOutput;
                         }
-
-                        scopeOutput = capturedScopeOutput;
                     }
                 }
 

@@ -799,9 +799,7 @@ namespace SoldaNex
                 // Try getting units via Document's DisplayUnitSystem property
                 try
                 {
-                    var displayUnitSystem = doc.DisplayUnitSystem;
-                    string units = GetUnitsFromDisplayUnitSystem(displayUnitSystem);
-                    return units;
+                    return GetUnitsFromDisplayUnitSystem(doc.DisplayUnitSystem);
                 }
                 catch (System.Exception ex)
                 {
@@ -884,8 +882,7 @@ namespace SoldaNex
                     .Cast<Autodesk.Revit.DB.View>()
                     .Where(v => !v.IsTemplate);
                 
-                int count = viewCollector.Count();
-                return count;
+                return viewCollector.Count();
             }
             catch (System.Exception ex)
             {
@@ -918,8 +915,7 @@ namespace SoldaNex
                     .WhereElementIsNotElementType()
                     .Where(e => e.Category != null);
                 
-                int count = elementCollector.Count();
-                return count;
+                return elementCollector.Count();
             }
             catch (System.Exception ex)
             {
@@ -977,7 +973,7 @@ namespace SoldaNex
                 if (doc == null)
                     return new RevitLinkInfo[0];
 
-                var linkTypes = new FilteredElementCollector(doc)
+                return new FilteredElementCollector(doc)
                     .OfClass(typeof(RevitLinkType))
                     .Cast<RevitLinkType>()
                     .OrderBy(linkType => linkType.Name, System.StringComparer.OrdinalIgnoreCase)
@@ -988,8 +984,6 @@ namespace SoldaNex
                         ElementId = GetElementIdValue(linkType.Id)
                     })
                     .ToArray();
-
-                return linkTypes;
             }
             catch (System.Exception ex)
             {

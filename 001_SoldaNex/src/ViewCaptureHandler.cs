@@ -489,7 +489,6 @@ namespace SoldaNex
             // 2. Sheet number match. Sheets carry both a SheetNumber
             //    ("A201") and a Name ("FLOOR PLAN"), and AI tools may talk
             //    about either depending on the model's convention.
-            bool wants3D;
             // A sheet number can match in two ways: the number alone, or "number - name", for
             // example "A201 - FLOOR PLAN".
             foreach (var sheet in allViews.OfType<ViewSheet>())
@@ -514,7 +513,7 @@ namespace SoldaNex
             var requestedLower = requested.ToLowerInvariant();
             // A name that hints at 3D adds 0.5 to the score of each 3D view, enough to put them
             // ahead of most closer 2D names.
-            wants3D = requestedLower.Contains("3d") ||
+            bool wants3D = requestedLower.Contains("3d") ||
                       requestedLower.Contains("iso") ||
                       requestedLower.Contains("axon") ||
                       requestedLower.Contains("perspective");

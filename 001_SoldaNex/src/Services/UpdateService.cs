@@ -63,8 +63,7 @@ namespace SoldaNex.Services
                     string json = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                     System.Diagnostics.Debug.WriteLine($"[SoldaNex Update] Response <- HTTP {status}, body: {json}");
 
-                    UpdateCheckResult result = JsonConvert.DeserializeObject<UpdateCheckResult>(json);
-                    return result;
+                    return JsonConvert.DeserializeObject<UpdateCheckResult>(json);
                 }
             }
             catch (Exception ex)
@@ -222,12 +221,11 @@ namespace SoldaNex.Services
                     Debug.WriteLine($"[SoldaNex Update] SHA-256 verified.");
                 }
 
-                string zipPath = BundleZipPath;
-                File.WriteAllBytes(zipPath, zipBytes);
+                File.WriteAllBytes(BundleZipPath, zipBytes);
 
                 Directory.CreateDirectory(FilesDir);
-                System.IO.Compression.ZipFile.ExtractToDirectory(zipPath, FilesDir);
-                File.Delete(zipPath);
+                System.IO.Compression.ZipFile.ExtractToDirectory(BundleZipPath, FilesDir);
+                File.Delete(BundleZipPath);
 
                 string appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
                 string perUserYearDir = Path.Combine(appData, "Autodesk", "Revit", "Addins", revitYear);
